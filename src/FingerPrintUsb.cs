@@ -174,9 +174,9 @@ namespace FingerPrintUsbCS
                 IntPtr ptr = structPtr;
                 ptr = structPtr;
                 this.xcor = (System.UInt16)Marshal.ReadInt16(ptr);
-                ptr = new IntPtr(ptr.ToInt32() + SHORT_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + SHORT_SIZE);
                 this.ycor = (System.UInt16)Marshal.ReadInt16(ptr);
-                ptr = new IntPtr(ptr.ToInt32() + SHORT_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + SHORT_SIZE);
                 return true;
             }
 
@@ -205,7 +205,7 @@ namespace FingerPrintUsbCS
                 IntPtr ptr = structPtr;
                 ptr = structPtr;
                 this.NumBadPixels = Marshal.ReadByte(ptr);
-                ptr = new IntPtr(ptr.ToInt32() + SHORT_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + SHORT_SIZE);
                 // A zero count leaves BadPixLst null rather than empty, so callers must check for
                 // null.
                 if (this.NumBadPixels > 0)
@@ -216,7 +216,7 @@ namespace FingerPrintUsbCS
                         BadPixLst[i] = new pixel();
                         BadPixLst[i].UnBlit(ptr);
                         // Each entry advances by 4 bytes.
-                        ptr = new IntPtr(ptr.ToInt32() + BadPixLst[i].MarshalSize());
+                        ptr = new IntPtr(ptr.ToInt64() + BadPixLst[i].MarshalSize());
                     }
                 }
                 else
@@ -253,13 +253,13 @@ namespace FingerPrintUsbCS
                 // Reads the raw 64-bit pattern and reinterprets it as a double, so the value is
                 // not converted as an integer.
                 this.gain_ro = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(ptr));
-                ptr = new IntPtr(ptr.ToInt32() + DOUBLE_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + DOUBLE_SIZE);
                 this.offset_ro = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(ptr));
-                ptr = new IntPtr(ptr.ToInt32() + DOUBLE_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + DOUBLE_SIZE);
                 this.gain_pix = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(ptr));
-                ptr = new IntPtr(ptr.ToInt32() + DOUBLE_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + DOUBLE_SIZE);
                 this.offset_pix = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(ptr));
-                ptr = new IntPtr(ptr.ToInt32() + DOUBLE_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + DOUBLE_SIZE);
                 return true;
             }
         }
@@ -295,26 +295,26 @@ namespace FingerPrintUsbCS
                 BadRow = new int[YMAX];
                 Marshal.Copy(ptr, BadRow, 0, YMAX);
                 // BadCol starts after the 360 BadRow ints, at byte 1440.
-                ptr = new IntPtr(structPtr.ToInt32() + YMAX * INT_SIZE);
+                ptr = new IntPtr(structPtr.ToInt64() + YMAX * INT_SIZE);
 
                 BadCol = new int[XMAX];
                 Marshal.Copy(ptr, BadCol, 0, XMAX);
                 // BadPix starts after both int arrays, at byte 4 * 616 = 2464.
-                ptr = new IntPtr(structPtr.ToInt32() + (YMAX + XMAX) * INT_SIZE);
+                ptr = new IntPtr(structPtr.ToInt64() + (YMAX + XMAX) * INT_SIZE);
 
                 BadPixels = new BadPix();
                 BadPixels.UnBlit(ptr);
                 // GainOffset follows the fixed 202-byte BadPix block, at byte 2666.
-                ptr = new IntPtr(ptr.ToInt32() + BadPixels.MarshalSize());
+                ptr = new IntPtr(ptr.ToInt64() + BadPixels.MarshalSize());
 
                 GainOffset = new GainOffsetStruct();
                 GainOffset.UnBlit(ptr);
                 // Gradient follows the 32-byte GainOffset block, at byte 2698.
-                ptr = new IntPtr(ptr.ToInt32() + GainOffset.MarshalSize());
+                ptr = new IntPtr(ptr.ToInt64() + GainOffset.MarshalSize());
 
                 Gradient = new int[YMAX];
                 Marshal.Copy(ptr, Gradient, 0, YMAX);
-                ptr = new IntPtr(structPtr.ToInt32() + YMAX + INT_SIZE);
+                ptr = new IntPtr(structPtr.ToInt64() + YMAX + INT_SIZE);
 
                 return true;
             }
@@ -343,29 +343,30 @@ namespace FingerPrintUsbCS
                     return false;
 
                 // Text fields are decoded as code page 1252 single-byte text.
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 Encoding encoding = Encoding.GetEncoding(1252);
                 int count;
                 IntPtr ptr = structPtr;
                 BUSID = Marshal.ReadInt32(ptr);
-                ptr = new IntPtr(ptr.ToInt32() + INT_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + INT_SIZE);
                 byte[] ByteArray = new byte[MAX_DEVICE_STR_LEN];
                 Marshal.Copy(ptr, ByteArray, 0, MAX_DEVICE_STR_LEN);
                 // Each string ends at the first zero byte in its field.
                 for (count = 0; ByteArray[count] != 0; count++) ;
                 ManufactureString = encoding.GetString(ByteArray, 0, count);
                 // Second field starts at byte 54.
-                ptr = new IntPtr(structPtr.ToInt32() + MAX_DEVICE_STR_LEN + INT_SIZE);
+                ptr = new IntPtr(structPtr.ToInt64() + MAX_DEVICE_STR_LEN + INT_SIZE);
                 ByteArray = new byte[MAX_DEVICE_STR_LEN];
                 Marshal.Copy(ptr, ByteArray, 0, MAX_DEVICE_STR_LEN);
                 for (count = 0; ByteArray[count] != 0; count++) ;
                 DeviceString = encoding.GetString(ByteArray, 0, count);
                 // Third field starts at byte 104.
-                ptr = new IntPtr(structPtr.ToInt32() + 2 * MAX_DEVICE_STR_LEN + INT_SIZE);
+                ptr = new IntPtr(structPtr.ToInt64() + 2 * MAX_DEVICE_STR_LEN + INT_SIZE);
                 ByteArray = new byte[MAX_DEVICE_STR_LEN];
                 Marshal.Copy(ptr, ByteArray, 0, MAX_DEVICE_STR_LEN);
                 for (count = 0; ByteArray[count] != 0; count++) ;
                 FriendlyNameString = encoding.GetString(ByteArray, 0, count);
-                ptr = new IntPtr(structPtr.ToInt32() + MAX_DEVICE_STR_LEN + INT_SIZE);
+                ptr = new IntPtr(structPtr.ToInt64() + MAX_DEVICE_STR_LEN + INT_SIZE);
                 return true;
             }
 
@@ -391,7 +392,7 @@ namespace FingerPrintUsbCS
                     return false;
                 IntPtr ptr = structPtr;
                 this.totalReadersFound = Marshal.ReadInt32(ptr);
-                ptr = new IntPtr(ptr.ToInt32() + INT_SIZE);
+                ptr = new IntPtr(ptr.ToInt64() + INT_SIZE);
                 // A zero or negative count leaves reader_entry null rather than empty.
                 if (this.totalReadersFound > 0)
                 {
@@ -401,7 +402,7 @@ namespace FingerPrintUsbCS
                         reader_entry[i] = new ReaderListEntry();
                         reader_entry[i].UnBlit(ptr);
                         // Each entry advances by 154 bytes, the fixed entry stride.
-                        ptr = new IntPtr(ptr.ToInt32() + reader_entry[i].MarshalSize());
+                        ptr = new IntPtr(ptr.ToInt64() + reader_entry[i].MarshalSize());
                     }
                 }
                 else
@@ -456,7 +457,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STGrabDll(pDllBuffer, BufferSize);
@@ -467,7 +468,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
 
@@ -496,7 +497,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STGrabBestSettDll(pDllBuffer, BufferSize);
@@ -505,7 +506,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -532,7 +533,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STGrabSelSettDll(pDllBuffer, BufferSize, SelSett);
@@ -541,7 +542,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -568,7 +569,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STGrabMosaicDll(pDllBuffer, BufferSize);
@@ -577,7 +578,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -604,7 +605,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STImageQualityDll(pDllBuffer, BufferSize);
@@ -613,7 +614,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -640,7 +641,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STGrabNFDDll(pDllBuffer, BufferSize);
@@ -649,7 +650,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -676,7 +677,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STGrabBestSettNFDDll(pDllBuffer, BufferSize);
@@ -685,7 +686,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -719,7 +720,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < (inWidth * inHeight); i++)
                 {
                     Marshal.WriteByte(temp_ptr, inBuffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 // The library writes the resulting dimensions into outWidth and outHeight.
@@ -731,7 +732,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < (outWidth * outHeight); i++)
                 {
                     outBuffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer_in != IntPtr.Zero)
@@ -769,14 +770,14 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
                 rc = STCheckLatentDll(pDllBuffer, BufferSize);
                 temp_ptr = pDllBuffer;
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -806,14 +807,14 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Marshal.WriteByte(temp_ptr, Buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
                 rc = STCheckLatentExDll(pDllBuffer, BufferSize, LATENT);
                 temp_ptr = pDllBuffer;
                 for (UInt32 i = 0; i < BufferSize; i++)
                 {
                     Buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -848,7 +849,7 @@ namespace FingerPrintUsbCS
                 for (UInt32 i = 0; i < PassPhrase.Length; i++)
                 {
                     Marshal.WriteByte(temp_ptr, PassPhrase[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 pDllAlgoID = Marshal.AllocHGlobal(16);
@@ -862,7 +863,7 @@ namespace FingerPrintUsbCS
                     for (UInt32 i = 0; i < AlgoID.Length; i++)
                     {
                         Marshal.WriteByte(pDllAlgoID2, AlgoID[i]);
-                        pDllAlgoID2 = new IntPtr(pDllAlgoID2.ToInt32() + 1);
+                        pDllAlgoID2 = new IntPtr(pDllAlgoID2.ToInt64() + 1);
                     }
 
                     // Both arrays are refreshed from native memory after the call, whatever the
@@ -873,13 +874,13 @@ namespace FingerPrintUsbCS
                     for (UInt32 i = 0; i < PassPhrase.Length; i++)
                     {
                         PassPhrase[i] = Marshal.ReadByte(temp_ptr);
-                        temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                        temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                     }
                     pDllAlgoID2 = pDllAlgoID;
                     for (UInt32 i = 0; i < AlgoID.Length; i++)
                     {
                         AlgoID[i] = Marshal.ReadByte(pDllAlgoID2);
-                        pDllAlgoID2 = new IntPtr(pDllAlgoID2.ToInt32() + 1);
+                        pDllAlgoID2 = new IntPtr(pDllAlgoID2.ToInt64() + 1);
                     }
                 }
             }
@@ -930,13 +931,13 @@ namespace FingerPrintUsbCS
                 for (int i = 0; i < DescBufSize; i++)
                 {
                     i_szDesc[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
                 temp_ptr = pDll_i_pTCIRev;
                 for (int i = 0; i < 3; i++)
                 {
                     i_pTCIRev[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
 
@@ -1029,7 +1030,7 @@ namespace FingerPrintUsbCS
                 for (int i = 0; i < buffer.Length; i++)
                 {
                     buffer[i] = Marshal.ReadByte(temp_ptr);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
             }
             if (pDllBuffer != IntPtr.Zero)
@@ -1061,7 +1062,7 @@ namespace FingerPrintUsbCS
                 for (int i = 0; i < buffer.Length; i++)
                 {
                     Marshal.WriteByte(temp_ptr, buffer[i]);
-                    temp_ptr = new IntPtr(temp_ptr.ToInt32() + 1);
+                    temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
                 }
 
                 rc = STWriteOEMFieldDll(pDllBuffer, flags);
