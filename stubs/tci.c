@@ -100,16 +100,19 @@ static void reset(void)
     latent_size = 0;
 }
 
-static int grab(unsigned char *buf, unsigned int size, int k, int check_finger)
+/* Writes count frames, at settings k, k + 1, ..., one after another into buf. */
+static int grab(unsigned char *buf, unsigned int size, int k, int count, int check_finger)
 {
     unsigned char raw[PIXELS];
+    int i;
     if (!opened || chip == SLEEP_MODE)
         return STERR_BAD_STATE;
     if (!sense(raw) && check_finger)
         return STERR_NO_FINGER;
-    if (size < frame_size())
+    if (size < count * frame_size())
         return STERR_BUFFER_TOO_SMALL;
-    frame(raw, k, buf);
+    for (i = 0; i < count; i++)
+        frame(raw, k + i, buf + i * frame_size());
     return STERR_OK;
 }
 
@@ -142,7 +145,7 @@ static int grab_best(unsigned char *buf, unsigned int size, int check_finger)
     if (opened && chip == SLEEP_MODE)
         return STERR_BAD_STATE;
     rc = best_setting(check_finger);
-    return rc == STERR_OK ? grab(buf, size, setting, check_finger) : rc;
+    return rc == STERR_OK ? grab(buf, size, setting, 1, check_finger) : rc;
 }
 
 int STInitialize(unsigned int hFingerPresent, unsigned int hFingerLeft)
@@ -224,12 +227,12 @@ int STSetWindow(int X0, int Y0, int X, int Y, int IncX, int IncY)
 
 int STGrab(unsigned char *buf, unsigned int size)
 {
-    return grab(buf, size, setting, 1);
+    return grab(buf, size, setting, 1, 1);
 }
 
 int STGrabNFD(unsigned char *buf, unsigned int size)
 {
-    return grab(buf, size, setting, 0);
+    return grab(buf, size, setting, 1, 0);
 }
 
 int STGetTotalSettings(void)
@@ -273,22 +276,12 @@ int STGrabSelSett(unsigned char *buf, unsigned int size, int k)
         return STERR_BAD_STATE;
     if (k < 0 || k >= SETTINGS)
         return STERR_BADPARAMETER;
-    return grab(buf, size, k, 1);
+    return grab(buf, size, k, 1, 1);
 }
 
 int STGrabMosaic(unsigned char *buf, unsigned int size)
 {
-    unsigned char raw[PIXELS];
-    int k;
-    if (!opened || chip == SLEEP_MODE)
-        return STERR_BAD_STATE;
-    if (!sense(raw))
-        return STERR_NO_FINGER;
-    if (size < SETTINGS * frame_size())
-        return STERR_BUFFER_TOO_SMALL;
-    for (k = 0; k < SETTINGS; k++)
-        frame(raw, k, buf + k * frame_size());
-    return STERR_OK;
+    return grab(buf, size, 0, SETTINGS, 1);
 }
 
 int STImageQuality(const unsigned char *buf, unsigned int size)
