@@ -17,7 +17,7 @@ namespace FingerPrintUsbCS
             IntPtr pDllStruct;
             // With MAX_NUM_READERS = 5 and MAX_DEVICE_STR_LEN = 50, this is 4 + 5 * (4 + 150) =
             // 774 bytes.
-            int iMarshalSize = p_ReaderList.MarshalSize();
+            int iMarshalSize = (p_ReaderList ?? new FingerPrintUsb.ReaderListStruct()).MarshalSize();
             pDllStruct = Marshal.AllocCoTaskMem(iMarshalSize);
             rc = STListReadersDll(pDllStruct);
             // On any error code the caller's list keeps its previous contents.
@@ -1007,7 +1007,7 @@ namespace FingerPrintUsbCS
         [DllImport("tci.dll", EntryPoint = "STReadOEMField")]
         private static extern FingerPrintUsb.STerrCodeEnum STReadOEMFieldDll(IntPtr buffer, int flags);
         /// <summary>
-        /// The library fills a 64-byte block, and buffer.Length bytes of it are copied into the
+        /// The library fills a 64-byte block, and up to 64 bytes of it are copied into the
         /// caller's array. Nothing is copied in before the call.
         /// </summary>
         public static FingerPrintUsb.STerrCodeEnum STReadOEMField(ref System.Byte[] buffer, int flags)
@@ -1027,7 +1027,7 @@ namespace FingerPrintUsbCS
 
                 temp_ptr = pDllBuffer;
                 // The copy runs even when the call returns an error.
-                for (int i = 0; i < buffer.Length; i++)
+                for (int i = 0; i < buffer.Length && i < 64; i++)
                 {
                     buffer[i] = Marshal.ReadByte(temp_ptr);
                     temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);
@@ -1042,8 +1042,8 @@ namespace FingerPrintUsbCS
         [DllImport("tci.dll", EntryPoint = "STWriteOEMField")]
         private static extern FingerPrintUsb.STerrCodeEnum STWriteOEMFieldDll(IntPtr buffer, int flags);
         /// <summary>
-        /// Copies buffer.Length bytes into a 64-byte native block before writing. The bytes in the
-        /// block beyond the array's length are never set.
+        /// Copies up to 64 bytes of buffer into a 64-byte native block before writing. The bytes in
+        /// the block beyond the array's length are never set.
         /// </summary>
         public static FingerPrintUsb.STerrCodeEnum STWriteOEMField(ref System.Byte[] buffer, int flags)
         {
@@ -1059,7 +1059,7 @@ namespace FingerPrintUsbCS
             else
             {
                 temp_ptr = pDllBuffer;
-                for (int i = 0; i < buffer.Length; i++)
+                for (int i = 0; i < buffer.Length && i < 64; i++)
                 {
                     Marshal.WriteByte(temp_ptr, buffer[i]);
                     temp_ptr = new IntPtr(temp_ptr.ToInt64() + 1);

@@ -67,6 +67,10 @@ namespace FingerPrintUsbCS.Tests
                 Assert.Equal("TCI stand-in sensor", entry.DeviceString);
                 Assert.Equal("Fingerprint reader " + (i + 1), entry.FriendlyNameString);
             }
+
+            list = null;
+            Assert.Equal(STERR_OK, FingerPrintUsb.STListReaders(ref list));
+            Assert.Equal(2, list.totalReadersFound);
         }
 
         [Fact]
@@ -264,6 +268,13 @@ namespace FingerPrintUsbCS.Tests
             Assert.Equal(STERR_OK, FingerPrintUsb.STReadOEMField(ref read, 2));
             Assert.Equal(new byte[32].Concat(oem.Skip(32)), read);
             Assert.Equal(STERR_BADPARAMETER, FingerPrintUsb.STWriteOEMField(ref oem, 4));
+
+            // Only 64 bytes go either way, whatever the array's length.
+            byte[] longBlock = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
+            Assert.Equal(STERR_OK, FingerPrintUsb.STWriteOEMField(ref longBlock, 3));
+            byte[] longRead = Enumerable.Repeat((byte)0xFF, 100).ToArray();
+            Assert.Equal(STERR_OK, FingerPrintUsb.STReadOEMField(ref longRead, 3));
+            Assert.Equal(longBlock.Take(64).Concat(Enumerable.Repeat((byte)0xFF, 36)), longRead);
         }
 
         [Fact]
