@@ -184,7 +184,7 @@ namespace FingerPrintUsbCS
 
         /// <summary>
         /// Native layout is a 16-bit count followed by a fixed array of MAX_BAD_PIX pixel entries.
-        /// Only the first count entries are parsed.
+        /// Only the first count entries, at most MAX_BAD_PIX, are parsed.
         /// </summary>
         public class BadPix : StBaseStruct
         {
@@ -204,14 +204,14 @@ namespace FingerPrintUsbCS
                     return false;
                 IntPtr ptr = structPtr;
                 ptr = structPtr;
-                this.NumBadPixels = Marshal.ReadByte(ptr);
+                this.NumBadPixels = (System.UInt16)Marshal.ReadInt16(ptr);
                 ptr = new IntPtr(ptr.ToInt64() + SHORT_SIZE);
                 // A zero count leaves BadPixLst null rather than empty, so callers must check for
                 // null.
                 if (this.NumBadPixels > 0)
                 {
-                    this.BadPixLst = new pixel[NumBadPixels];
-                    for (int i = 0; i < NumBadPixels; i++)
+                    this.BadPixLst = new pixel[Math.Min(NumBadPixels, MAX_BAD_PIX)];
+                    for (int i = 0; i < BadPixLst.Length; i++)
                     {
                         BadPixLst[i] = new pixel();
                         BadPixLst[i].UnBlit(ptr);
