@@ -172,7 +172,6 @@ namespace FingerPrintUsbCS
                 if (structPtr == IntPtr.Zero)
                     return false;
                 IntPtr ptr = structPtr;
-                ptr = structPtr;
                 this.xcor = (System.UInt16)Marshal.ReadInt16(ptr);
                 ptr = new IntPtr(ptr.ToInt64() + SHORT_SIZE);
                 this.ycor = (System.UInt16)Marshal.ReadInt16(ptr);
@@ -203,7 +202,6 @@ namespace FingerPrintUsbCS
                 if (structPtr == IntPtr.Zero)
                     return false;
                 IntPtr ptr = structPtr;
-                ptr = structPtr;
                 this.NumBadPixels = (System.UInt16)Marshal.ReadInt16(ptr);
                 ptr = new IntPtr(ptr.ToInt64() + SHORT_SIZE);
                 // A zero count leaves BadPixLst null rather than empty, so callers must check for
@@ -249,7 +247,6 @@ namespace FingerPrintUsbCS
                 if (structPtr == IntPtr.Zero)
                     return false;
                 IntPtr ptr = structPtr;
-                ptr = structPtr;
                 // Reads the raw 64-bit pattern and reinterprets it as a double, so the value is
                 // not converted as an integer.
                 this.gain_ro = BitConverter.Int64BitsToDouble(Marshal.ReadInt64(ptr));
@@ -314,7 +311,6 @@ namespace FingerPrintUsbCS
 
                 Gradient = new int[YMAX];
                 Marshal.Copy(ptr, Gradient, 0, YMAX);
-                ptr = new IntPtr(structPtr.ToInt64() + YMAX + INT_SIZE);
 
                 return true;
             }
@@ -366,7 +362,6 @@ namespace FingerPrintUsbCS
                 Marshal.Copy(ptr, ByteArray, 0, MAX_DEVICE_STR_LEN);
                 for (count = 0; ByteArray[count] != 0; count++) ;
                 FriendlyNameString = encoding.GetString(ByteArray, 0, count);
-                ptr = new IntPtr(structPtr.ToInt64() + MAX_DEVICE_STR_LEN + INT_SIZE);
                 return true;
             }
 
