@@ -125,7 +125,7 @@ namespace FingerPrintUsbCS
             S2C_SENSOR = 7,
         }
 
-        public struct SensorDescr                   // stuctre to be used with STOpen
+        public struct SensorDescr                   // structure to be used with STOpen
         {
             public FingerPrintUsb.SensorVersionEnum SensorVersion;
             public System.UInt16 ImageWidth;
@@ -194,7 +194,7 @@ namespace FingerPrintUsbCS
             {
                 // 2 + 50 * 4 = 202 bytes. The full array is always skipped, so the block that
                 // follows starts at a fixed offset.
-                return SHORT_SIZE + ((int)MAX_BAD_PIX * pixel.structByteAlignment); // 202 bytes
+                return SHORT_SIZE + ((int)MAX_BAD_PIX * pixel.structByteAlignment);
             }
 
             internal protected override bool UnBlit(IntPtr structPtr)
@@ -239,7 +239,7 @@ namespace FingerPrintUsbCS
             internal protected override int MarshalSize()
             {
                 // 4 * 8 = 32 bytes.
-                return (4 * DOUBLE_SIZE);   // 32 bytes
+                return (4 * DOUBLE_SIZE);
             }
 
             internal protected override bool UnBlit(IntPtr structPtr)
@@ -280,7 +280,7 @@ namespace FingerPrintUsbCS
                 BadPixels = new BadPix();
                 GainOffset = new GainOffsetStruct();
                 // 4 * (256 + 360) + 202 + 32 + 1440 = 4138 bytes.
-                return INT_SIZE * (XMAX + YMAX) + BadPixels.MarshalSize() + GainOffset.MarshalSize() + (360 * 4);
+                return INT_SIZE * (XMAX + YMAX) + BadPixels.MarshalSize() + GainOffset.MarshalSize() + YMAX * INT_SIZE;
             }
 
             internal protected override bool UnBlit(IntPtr structPtr)
@@ -703,8 +703,8 @@ namespace FingerPrintUsbCS
             IntPtr pDllBuffer_out = IntPtr.Zero;
             IntPtr temp_ptr;
             // The product is computed in int, so inWidth * inHeight must fit in int.
-            pDllBuffer_in = Marshal.AllocHGlobal((int)(inWidth * inHeight));
-            pDllBuffer_out = Marshal.AllocHGlobal((int)(inWidth * inHeight));
+            pDllBuffer_in = Marshal.AllocHGlobal(inWidth * inHeight);
+            pDllBuffer_out = Marshal.AllocHGlobal(inWidth * inHeight);
             if ((pDllBuffer_in == IntPtr.Zero) || (pDllBuffer_out == IntPtr.Zero))
             {
                 rc = FingerPrintUsb.STerrCodeEnum.STERR_ERROR;
@@ -916,11 +916,9 @@ namespace FingerPrintUsbCS
             }
             else
             {
-                IntPtr pDll_i_szDesc2 = pDll_i_szDesc;
+                rc = STGetTCIRevisionDll(pDll_i_pTCIRev, pDll_i_szDesc, DescBufSize);
 
-                rc = STGetTCIRevisionDll(pDll_i_pTCIRev, pDll_i_szDesc2, DescBufSize);
-
-                temp_ptr = pDll_i_szDesc2;
+                temp_ptr = pDll_i_szDesc;
                 // The whole description block is copied back, including any bytes past the end of
                 // the text.
                 for (int i = 0; i < DescBufSize; i++)
