@@ -691,7 +691,7 @@ namespace FingerPrintUsbCS
         }
 
         [DllImport("tci.dll", EntryPoint = "STImage508DPITo500DPI")]
-        private static extern FingerPrintUsb.STerrCodeEnum STImage508DPITo500DPIDDll(IntPtr inBuffer, int iWidth, int iHeight, IntPtr outBuffer, ref int outWidth, ref int outHeight);
+        private static extern FingerPrintUsb.STerrCodeEnum STImage508DPITo500DPIDll(IntPtr inBuffer, int iWidth, int iHeight, IntPtr outBuffer, ref int outWidth, ref int outHeight);
         /// <summary>
         /// Sizes both native blocks as inWidth * inHeight bytes. For example, a 256 x 360 input
         /// takes 92160 bytes each.
@@ -719,7 +719,7 @@ namespace FingerPrintUsbCS
                 }
 
                 // The library writes the resulting dimensions into outWidth and outHeight.
-                rc = STImage508DPITo500DPIDDll(pDllBuffer_in, inWidth, inHeight, pDllBuffer_out, ref outWidth, ref outHeight);
+                rc = STImage508DPITo500DPIDll(pDllBuffer_in, inWidth, inHeight, pDllBuffer_out, ref outWidth, ref outHeight);
 
                 // outWidth * outHeight bytes are copied into outBuffer, which must be at least
                 // that large. The copy runs even when the call returns an error.
